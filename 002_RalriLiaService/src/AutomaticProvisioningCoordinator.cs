@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using RalriLia.Contracts.Runtime;
 
 namespace RalriLia.Service;
 
@@ -9,19 +10,19 @@ namespace RalriLia.Service;
 /// </summary>
 internal sealed class AutomaticProvisioningCoordinator : IVpnProvisioningCoordinator, IDisposable
 {
-    private readonly ServiceRuntimeConfig _runtimeConfig;
+    private readonly RuntimeConfig _runtimeConfig;
     private readonly IProvisioningApiClient _apiClient;
     private readonly IProvisioningStorage _storage;
     private readonly SemaphoreSlim _sync = new(1, 1);
     private bool _disposed;
 
-    public AutomaticProvisioningCoordinator(ServiceRuntimeConfig runtimeConfig)
+    public AutomaticProvisioningCoordinator(RuntimeConfig runtimeConfig)
         : this(runtimeConfig, new ProvisioningApiClient(runtimeConfig), new FileProvisioningStorage())
     {
     }
 
     internal AutomaticProvisioningCoordinator(
-        ServiceRuntimeConfig runtimeConfig,
+        RuntimeConfig runtimeConfig,
         IProvisioningApiClient apiClient,
         IProvisioningStorage storage)
     {
@@ -58,7 +59,7 @@ internal sealed class AutomaticProvisioningCoordinator : IVpnProvisioningCoordin
             var installationId = _storage.GetOrCreateInstallationId();
             var response = await EnrollAsync(installationId, cancellationToken).ConfigureAwait(false);
             // An empty config is rejected before anything is written.
-            if (string.IsNullOrWhiteSpace(response.ConfigText))
+            if (string.IsNullOrWhiteSpace(response?.ConfigText))
             {
                 throw new InvalidOperationException("Provisioning backend returned an empty WireGuard config.");
             }
@@ -90,7 +91,7 @@ internal sealed class AutomaticProvisioningCoordinator : IVpnProvisioningCoordin
         _disposed = true;
     }
 
-    private async Task<ProvisioningEnrollmentResponse> EnrollAsync(string installationId, CancellationToken cancellationToken)
+    private async Task<ProvisioningEnrollmentResponse?> EnrollAsync(string installationId, CancellationToken cancellationToken)
     {
         var request = new ProvisioningEnrollmentRequest
         {
