@@ -3,17 +3,26 @@
 namespace RalriLia.Service.Tests;
 
 /// <summary>
-/// Points ProgramData at a fresh folder and ProgramFiles at the given one (an empty folder by default) for one test.
+/// Points ProgramData at a fresh folder for one test, and ProgramFiles and the PATH at stubs/ or,
+/// without the stand-ins, ProgramFiles at an empty folder.
 /// </summary>
 internal sealed class TestEnvironment : IDisposable
 {
-    public string Root { get; } = Directory.CreateTempSubdirectory("ralrilia-").FullName;
+    private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
 
-    public TestEnvironment(string? programFiles = null)
+    public TestEnvironment(bool withStandIns = false)
     {
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs"));
         Environment.SetEnvironmentVariable("ProgramData", Path.Combine(Root, "ProgramData"));
-        Environment.SetEnvironmentVariable("ProgramFiles", programFiles ?? Path.Combine(Root, "ProgramFiles"));
+        Environment.SetEnvironmentVariable("ProgramFiles", withStandIns ? stubs : Path.Combine(Root, "ProgramFiles"));
+        Environment.SetEnvironmentVariable("PATH", withStandIns ? $"{stubs}{Path.PathSeparator}{_path}" : _path);
     }
 
-    public void Dispose() => Directory.Delete(Root, recursive: true);
+    public string Root { get; } = Directory.CreateTempSubdirectory("ralrilia-").FullName;
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("PATH", _path);
+        Directory.Delete(Root, recursive: true);
+    }
 }
