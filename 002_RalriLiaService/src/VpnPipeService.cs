@@ -46,7 +46,7 @@ internal sealed class VpnPipeService : BackgroundService
         }
     }
 
-    internal async Task<VpnCommandResponse> HandleAsync(VpnCommandRequest request, CancellationToken cancellationToken)
+    private async Task<VpnCommandResponse> HandleAsync(VpnCommandRequest request, CancellationToken cancellationToken)
     {
         try
         {
