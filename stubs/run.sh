@@ -8,6 +8,6 @@ dotnet build "$root/RalriLia.slnx" -nologo -v q
 backend=$!
 trap 'kill $backend 2>/dev/null || true' EXIT
 until (exec 3<>/dev/tcp/127.0.0.1/5180) 2>/dev/null; do sleep 0.2; done
-cp "$root/stubs/runtime-config.json" "$root/002_RalriLiaService/bin/Debug/net10.0/"
+cp "$root/stubs/runtime-config.json" "$root/RalriLia.Service/bin/Debug/net10.0/"
 export ProgramData="${ProgramData:-$root/.run/ProgramData}" ProgramFiles="$root/stubs" PATH="$root/stubs:$PATH"
-dotnet "$root/002_RalriLiaService/bin/Debug/net10.0/RalriLia.Service.dll"
+dotnet "$root/RalriLia.Service/bin/Debug/net10.0/RalriLia.Service.dll"
